@@ -24,6 +24,19 @@ public static partial class FirmwareUpload
   /// </summary>
   private static unsafe uint Step(uint session, out uint percent) { uint p, r; Device.Check(Native.sdaq_firmware_step(session, &p, &r)); percent = p; return r; }
 
+  /// <summary>
+  /// Opens the bootloader session: the package bytes pinned with their length and the serial as
+  /// zero-terminated UTF-8. The status goes through Device.Check, so -4 (not ready) reaches the
+  /// retry in UploadAsync.
+  /// </summary>
+  private static unsafe uint Open(byte[] package, string serial)
+  {
+    uint session = 0;
+    fixed (byte* data = package) fixed (byte* id = System.Text.Encoding.UTF8.GetBytes(serial + "\0"))
+      Device.Check(Native.sdaq_firmware_open(data, (uint)package.Length, id, &session));
+    return session;
+  }
+
   public static async Task<FirmwareUploadResult> UploadAsync(string path, string serial = null, IProgress<int> progress = null, CancellationToken cancellationToken = default, Action<string> log = null)
   {
     cancellationToken.ThrowIfCancellationRequested();

@@ -88,8 +88,8 @@ static class DesktopSdkOperations
 
     public static uint ReadDIO(this Device device)
     {
-        Check(Digital.ReadSingleDIO(device.Handle, [DIOBank.A0_6, DIOBank.A7_13], out var values));
-        // Bank A0_6 fills bits 0 to 6 and bank A7_13 is shifted into bits 7 and up. For example,
+        Check(Digital.ReadSingleDIO(device.Handle, [DIOBank.A, DIOBank.B], out var values));
+        // Bank A fills bits 0 to 6 and bank B is shifted into bits 7 and up. For example,
         // values 5 and 1 give 5 | 128 = 133.
         return values[0] | (values[1] << 7);
     }

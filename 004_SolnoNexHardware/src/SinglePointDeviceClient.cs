@@ -9,7 +9,7 @@
  * onboard, streams a finite block, or hands continuous streaming to a background writer that
  * StopAnalogOutputAsync cancels and awaits.
  */
-using System.Buffers.Binary; using SolnoNex.Hardware.Native; using System.Diagnostics; using SolnoNex.Core;
+using System.Buffers.Binary; using System.Diagnostics; using SolnoNex.Core;
 namespace SolnoNex.Hardware;
 public sealed class SinglePointDeviceClient(Func<string,Device> open,Func<string[]> serials):IAsyncDisposable
 {
