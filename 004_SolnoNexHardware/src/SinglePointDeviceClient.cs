@@ -121,9 +121,9 @@ public sealed class SinglePointDeviceClient(Func<string,Device> open,Func<string
   }catch{await Call(()=>{StopScan();return 0;});ct.ThrowIfCancellationRequested();throw;}
  }
  /// <summary>
- /// Stops acquisition unconditionally outside the gate, then clears the scan key under it.
+ /// Stops acquisition on an open board outside the gate, then clears the scan key under it.
  /// </summary>
- public async Task<int>ResetAnalogInputAsync(CancellationToken ct=default){await Task.Run(()=>DesktopSdkOperations.StopAI(Connected),ct);return await Call(()=>{activeScan=null;return 0;},ct);}
+ public async Task<int>ResetAnalogInputAsync(CancellationToken ct=default){await Task.Run(()=>{if(sdk is {} device)DesktopSdkOperations.StopAI(device);},ct);return await Call(()=>{activeScan=null;return 0;},ct);}
  /// <summary>
  /// Fixed reply layout: words at 0, 4, 8 and 20, a dotted version from bytes 12 to 14, a byte at
  /// 15, four characters at 16 and a byte at 24.
