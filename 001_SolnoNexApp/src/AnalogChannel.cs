@@ -10,7 +10,7 @@ using System.Windows.Media;
 
 namespace SolnoNex.App;
 
-public sealed class AnalogChannel(int inputIndex, string channel, string mode, double reading) : INotifyPropertyChanged
+public sealed class AnalogChannel(int inputIndex, string channel, string mode, double reading = 0) : INotifyPropertyChanged
 {
     /// <summary>
     /// A new channel starts included and not measuring.

@@ -138,7 +138,7 @@ public partial class MainWindow : Window
         try
         {
             using var reader = File.OpenText(dialog.FileName);
-            csvWaveform = AnalogOutputWaveform.ReadCsv(reader);
+            csvWaveform = AnalogOutputWaveform.ReadCsv(reader, (int)AOLimits.OnboardMaxSamples);
             // For example, a two-column file of 2,000 values shows "1,000 samples per channel".
             AoCsvFileText.Text = $"{Path.GetFileName(dialog.FileName)} · {csvWaveform.Value.Volts.Length / csvWaveform.Value.Channels:N0} samples per channel";
             AoStatusText.Text = "";
@@ -955,6 +955,51 @@ g.Content=p;parent.Children.Add(g);}
         RefreshActivityStatus();
         acquisitionCts=new CancellationTokenSource();
         acquisitionTask=AcquisitionLoopAsync(acquisitionCts.Token);
+    }
+
+    /// <summary>
+    /// The dashboard loop: until cancelled, reads one snapshot of the included rows, shows it in the
+    /// rows, traces and digital dots, records it while recording is on, then waits the selected
+    /// refresh. Cancelling ends it quietly; a read error is shown and ends it without faulting the
+    /// task, so Stop, Disconnect and Close still work.
+    /// </summary>
+    private async Task AcquisitionLoopAsync(CancellationToken token)
+    {
+        try
+        {
+            while (!token.IsCancellationRequested)
+            {
+                var selected = channels.Where(c => c.Included).ToArray();
+                var snapshot = simulation
+                    ? CreateSimulationSnapshot(selected)
+                    : await device.ReadSnapshotAsync(selected.Select(c => new AnalogInputRequest(c.InputIndex, c.Mode)).ToArray(), token);
+                token.ThrowIfCancellationRequested();
+                for (int i = 0; i < selected.Length; ++i) selected[i].Reading = snapshot.Analog[i];
+                DeviceWaveform.Advance(channels.Select(c => Array.IndexOf(selected, c) is int i and >= 0 ? snapshot.Analog[i] : double.NaN).ToArray());
+                OutputWaveform.Advance([CloneValue(snapshot.Ao[0], 0), CloneValue(snapshot.Ao[1], 1)]);
+                for (int line = 0; line < 14; ++line) UpdateDigital(line, (snapshot.Digital & (1 << line)) != 0);
+                if (recording && deviceRecording is not null)
+                    deviceRecording.Write(DateTimeOffset.Now, selected.Select((c, i) => new RecordedAnalogPoint(c.InputIndex, c.IsDifferential, snapshot.Analog[i])),
+                        snapshot.Digital, aoIncluded[0] ? snapshot.Ao[0] : null, aoIncluded[1] ? snapshot.Ao[1] : null);
+                HealthText.Text = recording ? "●  Recording" : simulation ? "●  Simulation" : "●  Ready";
+                HealthText.Foreground = Brushes.LimeGreen;
+                await Task.Delay(DashboardRefreshPicker.SelectedValue is int milliseconds ? milliseconds : 250, token);
+            }
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { }
+        catch (Exception ex)
+        {
+            HealthText.Text = "●  Acquisition error";
+            HealthText.Foreground = Brushes.Red;
+            MessageBox.Show(ex.Message, "SolnoNex acquisition error", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+        finally
+        {
+            acquiring = false;
+            RefreshChannelIndicators();
+            RefreshDeviceButtons();
+            RefreshActivityStatus();
+        }
     }
 
     /// <summary>
@@ -1775,8 +1820,8 @@ g.Content=p;parent.Children.Add(g);}
             await SinglePointDeviceClient.UploadFirmwareAsync(
                 FirmwarePackageText.Text,
                 progress,
-                logger: Log,
-                expectedSerialNumber: serial);
+                log: Log,
+                serial: serial);
             bootloaderCountdown.Stop();
             accepted = true;
             uploadFinished = true;
