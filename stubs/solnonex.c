@@ -220,8 +220,8 @@ int sdaq_ao_configure_onboard(u32 handle, u32 *channels, u32 count, u32 rate, u3
     return ao_setup(handle, channels, count, rate, AO_ONBOARD, samples, actual);
 }
 
-/* Queues frames of volts; a continuous stream that is running returns once the frames queued
-   before these have played, so a writer keeps pace with the rate. */
+/* Queues frames of volts; on a running continuous stream the call lasts as long as its frames
+   play at the rate, so a writer keeps pace and the queue keeps the level it had. */
 static int ao_push(u32 handle, const double *volts, u32 scans)
 {
     ENTER(handle);
@@ -237,7 +237,8 @@ static int ao_push(u32 handle, const double *volts, u32 scans)
         b->ao_written += scans;
         return leave(OK);
     }
-    u64 before = b->ao_written;
+    ao_update(b, now());
+    u64 target = b->ao_out + scans;
     for (u32 s = 0; s < scans; s++) {
         while (b->ao_running && b->ao_written - b->ao_out >= RING) {
             if (!(b = pause_for(handle, 0.005))) return leave(fail(INVALID, "The device was closed"));
@@ -247,7 +248,8 @@ static int ao_push(u32 handle, const double *volts, u32 scans)
         b->ao_written++;
     }
     while (b->ao_running && b->ao_mode == AO_CONTINUOUS) {
-        double due = b->ao_start + before / b->ao_rate - now();
+        ao_update(b, now());
+        double due = b->ao_start + target / b->ao_rate - now();
         if (due <= 0) break;
         if (!(b = pause_for(handle, due))) return leave(fail(INVALID, "The device was closed"));
     }

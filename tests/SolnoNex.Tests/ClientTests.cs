@@ -154,6 +154,8 @@ public class ClientTests
         Assert.Equal(1000, await client.StartAnalogOutputCsvAsync("both", 1000, [1, 2, 3, 4]));
         Assert.Equal([1u, 1u], Running());
         await client.StopAnalogOutputAsync();
+        await Assert.ThrowsAsync<ArgumentException>(() => client.StartAnalogOutputCsvAsync("both", 1000, [1, 2, 3]));
+        await Assert.ThrowsAsync<ArgumentException>(() => client.StartAnalogOutputCsvAsync("AO0", 1000, new double[2049]));
     }
 
     [Theory]
@@ -169,8 +171,6 @@ public class ClientTests
     {
         await using var client = await Connected();
         await Assert.ThrowsAsync<ArgumentException>(() => client.StartAnalogOutputAsync(channel, waveform, mode, buffer, 10_000, samples, 100, low, high, duty, default));
-        await Assert.ThrowsAsync<ArgumentException>(() => client.StartAnalogOutputCsvAsync("both", 1000, [1, 2, 3]));
-        await Assert.ThrowsAsync<ArgumentException>(() => client.StartAnalogOutputCsvAsync("AO0", 1000, new double[2049]));
     }
 
     [Fact]
@@ -180,7 +180,7 @@ public class ClientTests
         await client.StartTriangleOutputAsync("ao1", 1000, 10, 0, 5, 100, 512, 0, 0, 64, 1, 50);
         await Task.Delay(300);
         using (var board = new Device(Serial))
-            Assert.InRange(BitConverter.ToUInt32(board.Command(36), 24), 1u, 512u + 64u);
+            Assert.InRange(BitConverter.ToUInt32(board.Command(36), 24), 512u - 64u, 512u + 64u);
         var stopped = await client.StopTriangleOutputAsync();
         Assert.InRange(stopped.OutputSamples, 250, 1000);
         Assert.Equal(0, stopped.Underflows);

@@ -386,7 +386,7 @@ public class SdkFirmwareTests
     {
         await Assert.ThrowsAsync<InvalidDataException>(() => FirmwareUpload.UploadAsync(TestPackages.Write(1, imageSize: -100)));
         var canceled = new CancellationTokenSource(300);
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => FirmwareUpload.UploadAsync(TestPackages.Write(1), null, null, canceled.Token));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => FirmwareUpload.UploadAsync(TestPackages.Write(1), cancellationToken: canceled.Token));
         uint version;
         using (var board = new Device(SdkDeviceTests.Serial))
         {
