@@ -129,6 +129,9 @@ static board *pause_for(u32 handle, double seconds)
 
 /* ---- analog output ---- */
 
+/* An output code's volts; a code above 16 bits gives -1, which the range checks refuse. */
+static double code_volts(u32 code) { return code > 65535 ? -1 : code * 5.0 / AO_CODES; }
+
 static int ao_index(board *b, u32 channel)
 {
     for (u32 i = 0; i < b->ao_n; i++) if (b->ao_ch[i] == channel) return (int)i;
@@ -262,7 +265,7 @@ static int ao_push_codes(u32 handle, const u32 *codes, u32 count, u32 outputs)
 {
     double *volts = malloc(sizeof(double) * (count ? count : 1));
     if (!volts) return fail(SDK, "Out of memory");
-    for (u32 i = 0; i < count; i++) volts[i] = codes[i] > 65535 ? -1 : codes[i] * 5.0 / AO_CODES;
+    for (u32 i = 0; i < count; i++) volts[i] = code_volts(codes[i]);
     int status = ao_push(handle, volts, outputs ? count / outputs : 0);
     free(volts);
     return status;
@@ -336,7 +339,7 @@ int sdaq_ao_single_write_codes(u32 handle, u32 *channels, u32 count, u32 *codes)
 {
     double volts[2];
     if (!codes || count > 2) return fail(INVALID, "Select one or two outputs");
-    for (u32 i = 0; i < count; i++) volts[i] = codes[i] > 65535 ? -1 : codes[i] * 5.0 / AO_CODES;
+    for (u32 i = 0; i < count; i++) volts[i] = code_volts(codes[i]);
     return ao_set(handle, channels, count, volts);
 }
 
@@ -347,7 +350,7 @@ int sdaq_ao_status(u32 handle, u32 *channels, u32 count, u32 *codes, double *vol
     for (u32 i = 0; i < count; i++) {
         volts[i] = ao_level(b, channels[i]);
         codes[i] = (u32)lround(volts[i] / 5.0 * AO_CODES);
-        volts[i] = codes[i] * 5.0 / AO_CODES;
+        volts[i] = code_volts(codes[i]);
         enabled[i] = 1;
         running[i] = b->ao_running && ao_index(b, channels[i]) >= 0;
     }

@@ -975,7 +975,7 @@ g.Content=p;parent.Children.Add(g);}
                     : await device.ReadSnapshotAsync(selected.Select(c => new AnalogInputRequest(c.InputIndex, c.Mode)).ToArray(), token);
                 token.ThrowIfCancellationRequested();
                 for (int i = 0; i < selected.Length; ++i) selected[i].Reading = snapshot.Analog[i];
-                DeviceWaveform.Advance(channels.Select(c => Array.IndexOf(selected, c) is int i and >= 0 ? snapshot.Analog[i] : double.NaN).ToArray());
+                DeviceWaveform.Advance(channels.Select(c => selected.Contains(c) ? c.Reading : double.NaN).ToArray());
                 OutputWaveform.Advance([CloneValue(snapshot.Ao[0], 0), CloneValue(snapshot.Ao[1], 1)]);
                 for (int line = 0; line < 14; ++line) UpdateDigital(line, (snapshot.Digital & (1 << line)) != 0);
                 if (recording && deviceRecording is not null)
