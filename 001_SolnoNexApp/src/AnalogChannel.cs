@@ -49,6 +49,7 @@ public sealed class AnalogChannel(int inputIndex, string channel, string mode, d
         set
         {
             measuring = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Measuring)));
             NotifyMeasurement();
         }
     }
@@ -81,6 +82,7 @@ public sealed class AnalogChannel(int inputIndex, string channel, string mode, d
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Mode)));
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Channel)));
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsDifferential)));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(MeasurementStatus)));
     }
     void NotifyMeasurement()
     {

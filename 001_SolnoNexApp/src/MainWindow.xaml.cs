@@ -253,9 +253,11 @@ public partial class MainWindow : Window
             if (!int.TryParse(AoCsvRateText.Text, out int csvRate) || csvRate is < 1 or > 500_000)
                 throw new ArgumentException("Enter an update rate from 1 to 500,000 samples/s per channel.");
             // A two-column CSV ignores the channel picker and drives both outputs; for example
-            // 3,000 interleaved values give Samples = 1,500.
+            // 3,000 interleaved values give Samples = 1,500. A one-column CSV on both outputs
+            // plays each value on each, interleaved the same way.
+            double[] volts = csv.Channels == 1 && channel == "both" ? [.. csv.Volts.SelectMany(v => new[] { v, v })] : csv.Volts;
             return new AnalogOutputPlan(csv.Channels == 2 ? "both" : channel, waveform, "continuous",
-                "onboard_repeat", csvRate, csv.Volts.Length / csv.Channels, 0, 0, 0, 0.5, csv.Volts);
+                "onboard_repeat", csvRate, csv.Volts.Length / csv.Channels, 0, 0, 0, 0.5, volts);
         }
         double low = ReadVoltage(AoLowText.Text);
         // Rate 0 and one sample: the DC path never uses timing, and the status shows Low.
@@ -289,17 +291,17 @@ public partial class MainWindow : Window
     {
         if (plan.IsDc)
         {
-            // AO0 writes channel 0; every other tag writes channel 1.
-            int channel = plan.Channel == "AO0" ? 0 : 1;
+            // AO0 writes channel 0, AO1 channel 1, and both writes each of them.
+            int[] channels = plan.Channel switch { "AO0" => [0], "AO1" => [1], _ => [0, 1] };
             if (!simulation)
             {
                 // On hardware, a running generated output is stopped before the constant level is
                 // written.
                 if (replacing) await device.StopAnalogOutputAsync(token);
-                await device.SetAnalogOutputAsync(channel, plan.Low, token);
+                foreach (int channel in channels) await device.SetAnalogOutputAsync(channel, plan.Low, token);
             }
             // Remembered as the commanded value, which the simulation snapshot reports.
-            aoCommanded[channel] = plan.Low;
+            foreach (int channel in channels) aoCommanded[channel] = plan.Low;
             return plan.Rate;
         }
         if (simulation)
@@ -1061,9 +1063,9 @@ g.Content=p;parent.Children.Add(g);}
                 {
                     values = CreateAnalogSimulation(samples, rate, channel, inputMode);
                     actualRate = rate;
-                    // The rate box is overwritten with the rate actually used, so the next start
-                    // requests that value.
-                    AiRateText.Text = actualRate.ToString();
+                    // The rate box is overwritten with the rate actually used, rounded to whole
+                    // samples/s, so the next start requests that value.
+                    AiRateText.Text = Math.Round(actualRate).ToString();
                     // The simulator paces blocks at their real duration, at least 20 ms; for
                     // example 1,000 samples at 1,000 Hz waits one second.
                     await Task.Delay(TimeSpan.FromSeconds(Math.Max(0.02, samples / (double)rate)), cts.Token);
@@ -1073,7 +1075,7 @@ g.Content=p;parent.Children.Add(g);}
                     var capture = await device.ReadAnalogAsync(new AnalogInputRequest(channel, inputMode), rate, samples, acquisitionMode, minimum, maximum);
                     values = capture.Samples;
                     actualRate = capture.ActualRatePerChannel;
-                    AiRateText.Text = actualRate.ToString();
+                    AiRateText.Text = Math.Round(actualRate).ToString();
                     // The read itself takes no token, so a stop takes effect after the current
                     // block returns.
                     cts.Token.ThrowIfCancellationRequested();

@@ -52,6 +52,8 @@ public static class SpectrumAnalysis
             // rectangular it equals n.
             coherentGain += tapering;
         }
+        // Two samples under Hann or Blackman weigh nothing; their spectrum is then zero, not NaN.
+        if (coherentGain == 0) coherentGain = 1;
 
         Transform(fftData);
         int bins = fftSize / 2 + 1;

@@ -152,7 +152,7 @@ public sealed class SinglePointDeviceClient(Func<string,Device> open,Func<string
  /// Output and input are stopped before command 113, and the handle is then disposed, because the
  /// device leaves normal operation.
  /// </summary>
- public async Task EnterBootloaderAsync(CancellationToken ct=default){await StopAnalogOutputAsync(ct);await ResetAnalogInputAsync(ct);await Call(()=>{Connected.Command(113);sdk!.Dispose();sdk=null;activeScan=null;return 0;},ct);}
+ public async Task EnterBootloaderAsync(CancellationToken ct=default){await StopAnalogOutputAsync(ct);await ResetAnalogInputAsync(ct);await Call(()=>{Connected.Command(113);sdk!.Dispose();sdk=null;activeScan=null;SerialNumber=null;DacCalibrationStatus="Not connected";return 0;},ct);}
  public async Task SetAnalogOutputAsync(int channel,double volts,CancellationToken ct=default)=>await Call(()=>{DesktopSdkOperations.WriteSingleAO(Connected,[(AOChannel)U(channel)],[volts]);return 0;},ct);
  /// <summary>
  /// Both digital methods return the bank state read back after the change.
@@ -199,8 +199,9 @@ public sealed class SinglePointDeviceClient(Func<string,Device> open,Func<string
   long sent=0;double configuredRate=rate;var device=Connected;double[]GenerateChunk(int count){var values=new double[count*outputs.Length];for(int i=0;i<count;i++){double phase=(sent+i)*frequency/configuredRate%1;double value=SolnoNex.Core.AnalogOutputWaveform.Sample(waveform,phase,low,high,dutyCycle);for(int ch=0;ch<outputs.Length;ch++)values[i*outputs.Length+ch]=value;}sent+=count;return values;}
   using var cancellation=ct.Register(()=>CancelAO(device));try{
    // The rate is replaced by the configure result before generation, so the phase uses it; the
-   // first write is the whole buffer for repeat, otherwise up to 512 samples.
-   await Call(()=>{configuredRate=repeat?DesktopSdkOperations.ConfigureAOOnboard(device,outputs,U(rate),U(samples)):DesktopSdkOperations.ConfigureAO(device,outputs,U(rate),finite?GenerationMode.Finite:GenerationMode.Continuous,finite?U(samples):0u);DesktopSdkOperations.WriteAO(device,GenerateChunk(repeat?samples:(finite?Math.Min(samples,512):512)));ct.ThrowIfCancellationRequested();DesktopSdkOperations.StartAO(device);writerError=null;return 0;},ct);
+   // first write is the whole buffer for repeat, the prefill for a stream, otherwise up to 512
+   // samples.
+   await Call(()=>{configuredRate=repeat?DesktopSdkOperations.ConfigureAOOnboard(device,outputs,U(rate),U(samples)):DesktopSdkOperations.ConfigureAO(device,outputs,U(rate),finite?GenerationMode.Finite:GenerationMode.Continuous,finite?U(samples):0u);DesktopSdkOperations.WriteAO(device,GenerateChunk(repeat?samples:(finite?Math.Min(samples,512):prefill)));ct.ThrowIfCancellationRequested();DesktopSdkOperations.StartAO(device);writerError=null;return 0;},ct);
    // Finite output writes the rest in blocks, then polls every 10 ms; it allows the expected
    // duration plus 5 s, so 1000 samples at 1000 S/s may run for 6 s.
    if(finite){while(sent<samples){ct.ThrowIfCancellationRequested();var values=GenerateChunk((int)Math.Min(chunk,samples-sent));await Task.Run(()=>DesktopSdkOperations.WriteAO(device,values),ct);}var elapsed=Stopwatch.StartNew();while(await Call(()=>DesktopSdkOperations.GetAOStatus(device,outputs).WaveformRunning.Any(r=>r),ct)){if(elapsed.Elapsed.TotalSeconds>samples/(double)configuredRate+5)throw new IOException("Finite analog output did not finish.");await Task.Delay(10,ct);}await Call(()=>{DesktopSdkOperations.StopAO(device);return 0;});

@@ -177,10 +177,11 @@ public class ClientTests
     public async Task TriangleStreamKeepsPaceAndCustomCodesRepeatOnboard()
     {
         await using var client = await Connected();
-        await client.StartTriangleOutputAsync("ao1", 1000, 10, 0, 5, 100, 512, 0, 0, 64, 1, 50);
+        // The queue holds the prefill, which is written before the start.
+        await client.StartTriangleOutputAsync("ao1", 1000, 10, 0, 5, 100, 1024, 0, 0, 64, 1, 50);
         await Task.Delay(300);
         using (var board = new Device(Serial))
-            Assert.InRange(BitConverter.ToUInt32(board.Command(36), 24), 512u - 64u, 512u + 64u);
+            Assert.InRange(BitConverter.ToUInt32(board.Command(36), 24), 1024u - 64u, 1024u + 64u);
         var stopped = await client.StopTriangleOutputAsync();
         Assert.InRange(stopped.OutputSamples, 250, 1000);
         Assert.Equal(0, stopped.Underflows);
