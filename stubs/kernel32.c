@@ -1,5 +1,5 @@
 /*
- * Stand-in for the one kernel32.dll export that 002_SolnoNex's NativeLoader calls, for machines
+ * Stand-in for the one kernel32.dll export that SolnoNex's NativeLoader calls, for machines
  * without Windows: LoadLibraryEx opens the library at a UTF-16 path with dlopen and returns its
  * handle, or 0 (with errno set) when it cannot. The file and flags arguments have no meaning here.
  * stubs/Stubs.targets builds it with gcc.

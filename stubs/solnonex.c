@@ -1,7 +1,7 @@
 /*
  * Stand-in for solnonex.dll, the SolnoNex 2412 board's native driver, for machines that have neither
  * the board nor Windows. It is not the driver: it simulates one attached board (and a board of its
- * own for each simulated open) behind the C entry points that 002_SolnoNex/src/Native.cs declares,
+ * own for each simulated open) behind the C entry points that SolnoNex/Native.cs declares,
  * with the same names and arguments. Every result is computed from the calls made and the time
  * elapsed. Statuses are 0 or the ErrorCode numbers. stubs/Stubs.targets builds it with gcc.
  */
