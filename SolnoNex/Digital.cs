@@ -1,7 +1,7 @@
 /*
  * Tracks per-handle state for buffered digital I/O and wraps the native calls that start, stop,
  * write and read the stream. Each handle gets a State whose busy flags are taken with
- * compare-exchange, so an overlapping call returns -6 and never reaches the native layer. The
+ * compare-exchange, so an overlapping call returns Busy and never reaches the native layer. The
  * configuration stored in State sets how ReadDIO sizes its buffer and how many finite samples
  * remain.
  */
@@ -42,15 +42,15 @@ public static partial class Digital {
       fixed (uint* idp = ids, lp = levels, ap = active, ip = inputs) { status = Native.sdaq_dio_status(handle, idp, (uint)ids.Length, lp, ap, ip); }
       if (status == 0) result = new(levels, active, inputs);
       return status;
-    } catch (ArgumentException) { return -1; }
+    } catch (ArgumentException) { return (int)ErrorCode.InvalidArgument; }
   }
 
   public static int StartDIO(uint handle) {
     var s = Get(handle);
     // Start takes both flags, so it cannot overlap a read or a write. If the second flag is held,
     // the first is released before returning.
-    if (Interlocked.CompareExchange(ref s.ReadBusy, 1, 0) != 0) return -6;
-    if (Interlocked.CompareExchange(ref s.WriteBusy, 1, 0) != 0) { Volatile.Write(ref s.ReadBusy, 0); return -6; }
+    if (Interlocked.CompareExchange(ref s.ReadBusy, 1, 0) != 0) return (int)ErrorCode.Busy;
+    if (Interlocked.CompareExchange(ref s.WriteBusy, 1, 0) != 0) { Volatile.Write(ref s.ReadBusy, 0); return (int)ErrorCode.Busy; }
     try { int status = Native.sdaq_dio_start(handle); if (status == 0) s.Delivered = 0; return status; }
     finally { Volatile.Write(ref s.WriteBusy, 0); Volatile.Write(ref s.ReadBusy, 0); }
   }
@@ -59,9 +59,9 @@ public static partial class Digital {
 
   public static unsafe int WriteDIO(uint handle, uint[] outputBits) {
     var s = Get(handle);
-    if (Interlocked.CompareExchange(ref s.WriteBusy, 1, 0) != 0) return -6;
+    if (Interlocked.CompareExchange(ref s.WriteBusy, 1, 0) != 0) return (int)ErrorCode.Busy;
     try {
-      if (outputBits == null || outputBits.Length == 0 || outputBits.Length > 16_000_000) return -1;
+      if (outputBits == null || outputBits.Length == 0 || outputBits.Length > 16_000_000) return (int)ErrorCode.InvalidArgument;
       fixed (uint* p = outputBits) return Native.sdaq_dio_write(handle, p, (uint)outputBits.Length);
     } finally { Volatile.Write(ref s.WriteBusy, 0); }
   }
@@ -69,10 +69,10 @@ public static partial class Digital {
   public static unsafe int ReadDIO(uint handle, out uint[] inputBits, out uint samplesReadPerBank, int samplesToReadPerBank = 1024) {
     inputBits = Array.Empty<uint>(); samplesReadPerBank = 0;
     var s = Get(handle);
-    if (Interlocked.CompareExchange(ref s.ReadBusy, 1, 0) != 0) return -6;
+    if (Interlocked.CompareExchange(ref s.ReadBusy, 1, 0) != 0) return (int)ErrorCode.Busy;
     try {
-      // Only -1 or a positive count is accepted; zero and other negatives return -1.
-      if (samplesToReadPerBank == 0 || samplesToReadPerBank < -1) return -1;
+      // Only -1 or a positive count is accepted; zero and other negatives return InvalidArgument.
+      if (samplesToReadPerBank == 0 || samplesToReadPerBank < -1) return (int)ErrorCode.InvalidArgument;
       uint actual = 0; int status;
       // With no input bank, the native read gets no buffer and only the count is reported.
       if (!s.Input) { status = Native.sdaq_dio_read(handle, null, samplesToReadPerBank, 0, &actual); samplesReadPerBank = actual; return status; }
@@ -81,7 +81,7 @@ public static partial class Digital {
       // is 500. A request of -1 with Total 0 uses the configured Capacity.
       uint capacity = samplesToReadPerBank == -1 ? (s.Total != 0 ? remaining : s.Capacity) : (uint)samplesToReadPerBank;
       if (s.Total != 0) capacity = Math.Min(capacity, remaining);
-      if (capacity > 16_000_000) return -1;
+      if (capacity > 16_000_000) return (int)ErrorCode.InvalidArgument;
       // At least one element is allocated, so fixed has storage even when capacity is 0. The array
       // is then trimmed to the count actually read.
       var data = new uint[Math.Max(1, (int)capacity)];

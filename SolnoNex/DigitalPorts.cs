@@ -3,9 +3,9 @@
  * takes, and pins them for each call. Bank configuration shares the read and write busy flags with
  * the stream calls. On success it records direction, finite target and buffer capacity, which
  * ReadDIO later uses. Counter, encoder, timing, PWM and pulse-train calls all run through
- * Specialty, which allows one at a time per handle and turns validation errors into -1. Results
- * are published only on a zero status, through closure variables, because out parameters cannot be
- * assigned inside a lambda.
+ * Specialty, which allows one at a time per handle and turns validation errors into
+ * InvalidArgument. Results are published only on a zero status, through closure variables, because
+ * out parameters cannot be assigned inside a lambda.
  */
 using System;
 using System.Threading;
@@ -17,7 +17,7 @@ public static partial class Digital
   /// <summary>
   /// Accepts one or two banks with ids 0 or 1 and no repeats, tracked as bits in mask. For example,
   /// banks {1,1} set bit 1, then find it already set and throw. Callers catch the ArgumentException
-  /// and return -1.
+  /// and return InvalidArgument.
   /// </summary>
   private static uint[] BankIds(DIOBank[] dioBanks)
   {
@@ -33,12 +33,12 @@ public static partial class Digital
   public static unsafe int ConfigureDIODirection(uint handle, DIOBank[] dioBanks, DIODirection[] directions)
   {
     try {
-      var ids = BankIds(dioBanks); if (directions == null || directions.Length != ids.Length) return -1;
+      var ids = BankIds(dioBanks); if (directions == null || directions.Length != ids.Length) return (int)ErrorCode.InvalidArgument;
       var raw = new uint[ids.Length];
-      // Each direction must be zero or Output; any other value returns -1 before the native call.
-      for (int i = 0; i < raw.Length; i++) { if ((uint)directions[i] != 0 && directions[i] != DIODirection.Output) return -1; raw[i] = (uint)directions[i]; }
+      // Each direction must be Input or Output; any other value returns InvalidArgument first.
+      for (int i = 0; i < raw.Length; i++) { if (directions[i] != DIODirection.Input && directions[i] != DIODirection.Output) return (int)ErrorCode.InvalidArgument; raw[i] = (uint)directions[i]; }
       fixed (uint* ip = ids, dp = raw) return Native.sdaq_dio_configure_direction(handle, ip, dp, (uint)ids.Length);
-    } catch (ArgumentException) { return -1; }
+    } catch (ArgumentException) { return (int)ErrorCode.InvalidArgument; }
   }
 
   public static unsafe int WriteSingleDIO(uint handle, DIOBank[] dioBanks, uint[] outputBits, uint[] writeMasks = null)
@@ -46,9 +46,9 @@ public static partial class Digital
     try {
       // writeMasks may be null, in which case fixed pins nothing and passes a null pointer.
       // Otherwise it must have one entry per bank.
-      var ids = BankIds(dioBanks); if (outputBits == null || outputBits.Length != ids.Length || (writeMasks != null && writeMasks.Length != ids.Length)) return -1;
+      var ids = BankIds(dioBanks); if (outputBits == null || outputBits.Length != ids.Length || (writeMasks != null && writeMasks.Length != ids.Length)) return (int)ErrorCode.InvalidArgument;
       fixed (uint* ip = ids, op = outputBits, mp = writeMasks) return Native.sdaq_dio_single_write(handle, ip, op, mp, (uint)ids.Length);
-    } catch (ArgumentException) { return -1; }
+    } catch (ArgumentException) { return (int)ErrorCode.InvalidArgument; }
   }
 
   public static unsafe int ReadSingleDIO(uint handle, DIOBank[] dioBanks, out uint[] inputBits)
@@ -58,7 +58,7 @@ public static partial class Digital
       fixed (uint* ip = ids, dp = data) status = Native.sdaq_dio_single_read(handle, ip, (uint)ids.Length, dp);
       // inputBits stays empty unless the native read returns 0.
       if (status == 0) inputBits = data; return status;
-    } catch (ArgumentException) { return -1; }
+    } catch (ArgumentException) { return (int)ErrorCode.InvalidArgument; }
   }
 
   public static unsafe int ConfigureDIO(uint handle, DIOBank[] dioBanks, DIODirection[] directions, DIOWidth width, uint requestedSamplesPerSecond, AcquisitionMode acquisitionModeFiniteContinuous, out double actualSamplesPerSecond, uint finiteSamplesPerBank = 0)
@@ -66,13 +66,13 @@ public static partial class Digital
     actualSamplesPerSecond = 0; var s = Get(handle);
     // Takes both the read and write flags, so configuration cannot change the stored state while a
     // stream read or write is running.
-    if (Interlocked.CompareExchange(ref s.ReadBusy, 1, 0) != 0) return -6;
-    if (Interlocked.CompareExchange(ref s.WriteBusy, 1, 0) != 0) { Volatile.Write(ref s.ReadBusy, 0); return -6; }
+    if (Interlocked.CompareExchange(ref s.ReadBusy, 1, 0) != 0) return (int)ErrorCode.Busy;
+    if (Interlocked.CompareExchange(ref s.WriteBusy, 1, 0) != 0) { Volatile.Write(ref s.ReadBusy, 0); return (int)ErrorCode.Busy; }
     try {
-      // Only a zero mode or Finite is accepted.
-      var ids = BankIds(dioBanks); if (directions == null || directions.Length != ids.Length || ((uint)acquisitionModeFiniteContinuous != 0 && acquisitionModeFiniteContinuous != AcquisitionMode.Finite)) return -1;
+      // Only Continuous or Finite is accepted.
+      var ids = BankIds(dioBanks); if (directions == null || directions.Length != ids.Length || (acquisitionModeFiniteContinuous != AcquisitionMode.Continuous && acquisitionModeFiniteContinuous != AcquisitionMode.Finite)) return (int)ErrorCode.InvalidArgument;
       var raw = new uint[ids.Length];
-      for (int i = 0; i < raw.Length; i++) { if ((uint)directions[i] != 0 && directions[i] != DIODirection.Output) return -1; raw[i] = (uint)directions[i]; }
+      for (int i = 0; i < raw.Length; i++) { if (directions[i] != DIODirection.Input && directions[i] != DIODirection.Output) return (int)ErrorCode.InvalidArgument; raw[i] = (uint)directions[i]; }
       // Continuous mode passes a target of 0, which ReadDIO treats as having no sample limit.
       uint target = acquisitionModeFiniteContinuous == AcquisitionMode.Finite ? finiteSamplesPerBank : 0; double actual = 0; int status;
       fixed (uint* ip = ids, dp = raw) status = Native.sdaq_dio_configure(handle, ip, dp, (uint)ids.Length, (uint)width, requestedSamplesPerSecond, (uint)acquisitionModeFiniteContinuous, target, &actual);
@@ -82,19 +82,19 @@ public static partial class Digital
       // direction zero, and Delivered restarts at 0.
       if (status == 0) { actualSamplesPerSecond = actual; s.Input = Array.IndexOf(raw, 0u) >= 0; s.Total = target; s.Delivered = 0; s.Capacity = (uint)Math.Min(16_000_000UL, Math.Max(8_000UL, requestedSamplesPerSecond * 5UL)); if (target != 0) s.Capacity = Math.Min(s.Capacity, target); }
       return status;
-    } catch (ArgumentException) { return -1; }
+    } catch (ArgumentException) { return (int)ErrorCode.InvalidArgument; }
     finally { Volatile.Write(ref s.WriteBusy, 0); Volatile.Write(ref s.ReadBusy, 0); }
   }
 
   /// <summary>
-  /// Returns -6 if another specialty call on the same handle holds the flag. The flag is released
+  /// Returns Busy if another specialty call on the same handle holds the flag. The flag is released
   /// in finally even when call throws.
   /// </summary>
   private static int Specialty(uint handle, Func<int> call)
   {
     var s = Get(handle);
-    if (Interlocked.CompareExchange(ref s.SpecialtyBusy, 1, 0) != 0) return -6;
-    try { return call(); } catch (ArgumentException) { return -1; } finally { Volatile.Write(ref s.SpecialtyBusy, 0); }
+    if (Interlocked.CompareExchange(ref s.SpecialtyBusy, 1, 0) != 0) return (int)ErrorCode.Busy;
+    try { return call(); } catch (ArgumentException) { return (int)ErrorCode.InvalidArgument; } finally { Volatile.Write(ref s.SpecialtyBusy, 0); }
   }
 
   private static uint[] LineIds(DigitalLine[] lines)
@@ -107,8 +107,8 @@ public static partial class Digital
   }
 
   /// <summary>
-  /// Throws, so Specialty reports -1, when a per-line array is null or its length differs from the
-  /// line count.
+  /// Throws, so Specialty reports InvalidArgument, when a per-line array is null or its length
+  /// differs from the line count.
   /// </summary>
   private static void Match(int n, Array values) { if (values == null || values.Length != n) throw new ArgumentException("Matching array dimensions required"); }
 
@@ -136,7 +136,7 @@ public static partial class Digital
 
   /// <summary>
   /// linesA and linesB must each be valid line sets of the same length, with one mode per pair. A
-  /// null linesB throws at once and so returns -1.
+  /// null linesB throws at once and so returns InvalidArgument.
   /// </summary>
   public static unsafe int ConfigureEncoder(uint handle, DigitalLine[] linesA, DigitalLine[] linesB, EncoderMode[] modes) =>
     Specialty(handle, () => { var a = LineIds(linesA); var b = LineIds(linesB ?? throw new ArgumentException()); Match(a.Length, b); Match(a.Length, modes); var raw = Array.ConvertAll(modes, x => (uint)x); fixed (uint* ap = a, bp = b, mp = raw) return Native.sdaq_encoder_configure(handle, ap, bp, mp, (uint)a.Length); });

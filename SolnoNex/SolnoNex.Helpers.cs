@@ -700,7 +700,7 @@ public sealed class Device : IDisposable
         byte[] response = new byte[59]; uint count = 0;
         fixed (byte* payloadPointer = payload) fixed (byte* responsePointer = response)
             Check(Native.sdaq_command(handle, command,
-                payloadPointer, (uint)payload.Length, responsePointer, 59, &count, timeoutMs));
+                payloadPointer, (uint)payload.Length, responsePointer, (uint)response.Length, &count, timeoutMs));
         Array.Resize(ref response, (int)count);
         return response;
     }
