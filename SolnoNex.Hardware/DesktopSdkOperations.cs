@@ -77,13 +77,13 @@ static class DesktopSdkOperations
     {
         // The bank number is cast straight to the DIOBank enum, so it must match an enum value.
         // One bank and one direction are sent as single-element arrays.
-        Check(Digital.ConfigureDIODirection(device.Handle, [(DIOBank)(int)bank],
+        Check(Digital.ConfigureDIODirection(device.Handle, [(DIOBank)bank],
             [output ? DIODirection.Output : DIODirection.Input]));
     }
 
     public static void WriteDIO(this Device device, uint bank, uint value)
     {
-        Check(Digital.WriteSingleDIO(device.Handle, [(DIOBank)(int)bank], [value], null));
+        Check(Digital.WriteSingleDIO(device.Handle, [(DIOBank)bank], [value], null));
     }
 
     public static uint ReadDIO(this Device device)

@@ -51,7 +51,7 @@ public sealed class SinglePointDeviceClient(Func<string,Device> open,Func<string
  /// Checked cast, so a negative channel, bank, rate or value throws OverflowException before
  /// reaching the SDK.
  /// </summary>
- private static uint U(int value)=>checked((uint)value);
+ private static uint Unsigned(int value)=>checked((uint)value);
  private static uint Number(byte[]b,int offset)=>BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(offset));
  private static string Text(byte[]b,int start,int count)=>System.Text.Encoding.ASCII.GetString(b,start,count).Split('\0')[0];
  /// <summary>
@@ -107,7 +107,7 @@ public sealed class SinglePointDeviceClient(Func<string,Device> open,Func<string
   // An identical key reuses the running scan, so repeated continuous captures keep reading the
   // same stream without a restart.
   string key=$"{input.Channel}/{mode}/{ratePerChannel}/{samplesPerChannel}/{finite}/{minimumVoltage}/{maximumVoltage}";
-  await Call(()=>{if(activeScan!=key){StopScan();actualRate=DesktopSdkOperations.ConfigureAI(Connected,[InputChannel(input)],U(ratePerChannel),finite?AcquisitionMode.Finite:AcquisitionMode.Continuous,finite?U(samplesPerChannel):0u);DesktopSdkOperations.StartAI(Connected);activeScan=key;}return 0;},ct);
+  await Call(()=>{if(activeScan!=key){StopScan();actualRate=DesktopSdkOperations.ConfigureAI(Connected,[InputChannel(input)],Unsigned(ratePerChannel),finite?AcquisitionMode.Finite:AcquisitionMode.Continuous,finite?Unsigned(samplesPerChannel):0u);DesktopSdkOperations.StartAI(Connected);activeScan=key;}return 0;},ct);
   // Reading happens outside the gate on a captured device; the registration stops acquisition so a
   // ReadAI blocked on data returns when ct fires.
   var captureDevice=Connected;using var cancelRead=ct.Register(()=>CancelAI(captureDevice));try{
@@ -153,12 +153,12 @@ public sealed class SinglePointDeviceClient(Func<string,Device> open,Func<string
  /// device leaves normal operation.
  /// </summary>
  public async Task EnterBootloaderAsync(CancellationToken ct=default){await StopAnalogOutputAsync(ct);await ResetAnalogInputAsync(ct);await Call(()=>{Connected.Command(113);sdk!.Dispose();sdk=null;activeScan=null;SerialNumber=null;DacCalibrationStatus="Not connected";return 0;},ct);}
- public async Task SetAnalogOutputAsync(int channel,double volts,CancellationToken ct=default)=>await Call(()=>{DesktopSdkOperations.WriteSingleAO(Connected,[(AOChannel)U(channel)],[volts]);return 0;},ct);
+ public async Task SetAnalogOutputAsync(int channel,double volts,CancellationToken ct=default)=>await Call(()=>{DesktopSdkOperations.WriteSingleAO(Connected,[(AOChannel)Unsigned(channel)],[volts]);return 0;},ct);
  /// <summary>
  /// Both digital methods return the bank state read back after the change.
  /// </summary>
- public Task<int>ConfigureDigitalBankAsync(int bank,bool output,CancellationToken ct=default)=>Call(()=>{DesktopSdkOperations.ConfigureDIO(Connected,U(bank),output);return (int)DesktopSdkOperations.ReadDIO(Connected);},ct);
- public Task<int>WriteDigitalBankAsync(int bank,int value,CancellationToken ct=default)=>Call(()=>{DesktopSdkOperations.WriteDIO(Connected,U(bank),U(value));return (int)DesktopSdkOperations.ReadDIO(Connected);},ct);
+ public Task<int>ConfigureDigitalBankAsync(int bank,bool output,CancellationToken ct=default)=>Call(()=>{DesktopSdkOperations.ConfigureDIO(Connected,Unsigned(bank),output);return (int)DesktopSdkOperations.ReadDIO(Connected);},ct);
+ public Task<int>WriteDigitalBankAsync(int bank,int value,CancellationToken ct=default)=>Call(()=>{DesktopSdkOperations.WriteDIO(Connected,Unsigned(bank),Unsigned(value));return (int)DesktopSdkOperations.ReadDIO(Connected);},ct);
  /// <summary>
  /// Each teardown step runs even if an earlier one failed; the handle is always released and the
  /// failures are rethrown together.
@@ -189,19 +189,19 @@ public sealed class SinglePointDeviceClient(Func<string,Device> open,Func<string
   if(!finite&&!generationMode.Equals("continuous",StringComparison.OrdinalIgnoreCase))throw new ArgumentException("Unknown generation mode.");
   if(!bufferMode.Equals("onboard_repeat",StringComparison.OrdinalIgnoreCase)&&!bufferMode.Equals("stream",StringComparison.OrdinalIgnoreCase))throw new ArgumentException("Unknown buffer mode.");
   // Output voltages must stay within 0 to 5 V, and the duty cycle is strictly between 0 and 1.
-  if(!SolnoNex.Core.AnalogOutputWaveform.IsSupported(waveform)||rate<=0||samples<=0||!double.IsFinite(frequency)||frequency<0||!double.IsFinite(low)||!double.IsFinite(high)||low<0||high>5||low>high||!double.IsFinite(dutyCycle)||dutyCycle<=0||dutyCycle>=1)throw new ArgumentException("Invalid waveform settings.");
-  if(repeat&&samples>2048) throw new ArgumentException("Onboard repeat supports at most 2,048 samples per channel.");
-  if(!finite&&!repeat&&(prefill<512||prefill>4096||chunk<=0||chunk>4096)) throw new ArgumentException("Stream prefill must be 512..4096 samples; write blocks must be 1..4096.");
+  if(!AnalogOutputWaveform.IsSupported(waveform)||rate<=0||samples<=0||!double.IsFinite(frequency)||frequency<0||!double.IsFinite(low)||!double.IsFinite(high)||low<0||high>5||low>high||!double.IsFinite(dutyCycle)||dutyCycle<=0||dutyCycle>=1)throw new ArgumentException("Invalid waveform settings.");
+  if(repeat&&samples>AOLimits.OnboardMaxSamples) throw new ArgumentException("Onboard repeat supports at most 2,048 samples per channel.");
+  if(!finite&&!repeat&&(prefill<AOLimits.StreamPrefillSamples||prefill>4096||chunk<=0||chunk>4096)) throw new ArgumentException("Stream prefill must be 512..4096 samples; write blocks must be 1..4096.");
   await StopAnalogOutputAsync(ct);
   // Phase advances by frequency over the configured rate, so 100 Hz at 1000 S/s gives steps of
   // 0.1; each value is copied to every selected output, interleaved, and sent moves on so chunks
   // stay continuous.
-  long sent=0;double configuredRate=rate;var device=Connected;double[]GenerateChunk(int count){var values=new double[count*outputs.Length];for(int i=0;i<count;i++){double phase=(sent+i)*frequency/configuredRate%1;double value=SolnoNex.Core.AnalogOutputWaveform.Sample(waveform,phase,low,high,dutyCycle);for(int ch=0;ch<outputs.Length;ch++)values[i*outputs.Length+ch]=value;}sent+=count;return values;}
+  long sent=0;double configuredRate=rate;var device=Connected;double[]GenerateChunk(int count){var values=new double[count*outputs.Length];for(int i=0;i<count;i++){double phase=(sent+i)*frequency/configuredRate%1;double value=AnalogOutputWaveform.Sample(waveform,phase,low,high,dutyCycle);for(int ch=0;ch<outputs.Length;ch++)values[i*outputs.Length+ch]=value;}sent+=count;return values;}
   using var cancellation=ct.Register(()=>CancelAO(device));try{
    // The rate is replaced by the configure result before generation, so the phase uses it; the
    // first write is the whole buffer for repeat, the prefill for a stream, otherwise up to 512
    // samples.
-   await Call(()=>{configuredRate=repeat?DesktopSdkOperations.ConfigureAOOnboard(device,outputs,U(rate),U(samples)):DesktopSdkOperations.ConfigureAO(device,outputs,U(rate),finite?GenerationMode.Finite:GenerationMode.Continuous,finite?U(samples):0u);DesktopSdkOperations.WriteAO(device,GenerateChunk(repeat?samples:(finite?Math.Min(samples,512):prefill)));ct.ThrowIfCancellationRequested();DesktopSdkOperations.StartAO(device);writerError=null;return 0;},ct);
+   await Call(()=>{configuredRate=repeat?DesktopSdkOperations.ConfigureAOOnboard(device,outputs,Unsigned(rate),Unsigned(samples)):DesktopSdkOperations.ConfigureAO(device,outputs,Unsigned(rate),finite?GenerationMode.Finite:GenerationMode.Continuous,finite?Unsigned(samples):0u);DesktopSdkOperations.WriteAO(device,GenerateChunk(repeat?samples:(finite?Math.Min(samples,(int)AOLimits.StreamPrefillSamples):prefill)));ct.ThrowIfCancellationRequested();DesktopSdkOperations.StartAO(device);writerError=null;return 0;},ct);
    // Finite output writes the rest in blocks, then polls every 10 ms; it allows the expected
    // duration plus 5 s, so 1000 samples at 1000 S/s may run for 6 s.
    if(finite){while(sent<samples){ct.ThrowIfCancellationRequested();var values=GenerateChunk((int)Math.Min(chunk,samples-sent));await Task.Run(()=>DesktopSdkOperations.WriteAO(device,values),ct);}var elapsed=Stopwatch.StartNew();while(await Call(()=>DesktopSdkOperations.GetAOStatus(device,outputs).WaveformRunning.Any(r=>r),ct)){if(elapsed.Elapsed.TotalSeconds>samples/(double)configuredRate+5)throw new IOException("Finite analog output did not finish.");await Task.Delay(10,ct);}await Call(()=>{DesktopSdkOperations.StopAO(device);return 0;});
@@ -215,7 +215,7 @@ public sealed class SinglePointDeviceClient(Func<string,Device> open,Func<string
  public async Task StartCustomAnalogOutputAsync(string channel,int rateHz,IReadOnlyList<ushort>codes,CancellationToken ct=default)
  {
   // Raw codes are copied to each selected output, interleaved per sample.
-  var outputs=OutputChannels(channel);if(codes.Count<1||codes.Count>2048||rateHz<=0)throw new ArgumentException("Custom repeat requires 1..2048 codes and a positive rate.");
+  var outputs=OutputChannels(channel);if(codes.Count<1||codes.Count>AOLimits.OnboardMaxSamples||rateHz<=0)throw new ArgumentException("Custom repeat requires 1..2048 codes and a positive rate.");
   var values=new uint[codes.Count*outputs.Length];for(int i=0;i<codes.Count;i++)for(int ch=0;ch<outputs.Length;ch++)values[i*outputs.Length+ch]=codes[i];
   await StartOnboardRepeatAsync(outputs,rateHz,codes.Count,device=>DesktopSdkOperations.WriteAOCodes(device,values),ct);
  }
@@ -223,14 +223,14 @@ public sealed class SinglePointDeviceClient(Func<string,Device> open,Func<string
  /// Values are already interleaved, so for both outputs 10 values give 5 samples per channel; the
  /// length must divide evenly.
  /// </summary>
- public Task<double>StartAnalogOutputCsvAsync(string channel,int rateHz,double[]volts,CancellationToken ct=default){var outputs=OutputChannels(channel);int samples=volts.Length/outputs.Length;if(volts.Length%outputs.Length!=0||samples<1||samples>2048||rateHz<=0||volts.Any(value=>!double.IsFinite(value)||value<0||value>5))throw new ArgumentException("Onboard playback requires 1 to 2,048 samples per channel, from 0 to 5 V, and a positive rate.");return StartOnboardRepeatAsync(outputs,rateHz,samples,device=>DesktopSdkOperations.WriteAO(device,volts),ct);}
+ public Task<double>StartAnalogOutputCsvAsync(string channel,int rateHz,double[]volts,CancellationToken ct=default){var outputs=OutputChannels(channel);int samples=volts.Length/outputs.Length;if(volts.Length%outputs.Length!=0||samples<1||samples>AOLimits.OnboardMaxSamples||rateHz<=0||volts.Any(value=>!double.IsFinite(value)||value<0||value>5))throw new ArgumentException("Onboard playback requires 1 to 2,048 samples per channel, from 0 to 5 V, and a positive rate.");return StartOnboardRepeatAsync(outputs,rateHz,samples,device=>DesktopSdkOperations.WriteAO(device,volts),ct);}
  private async Task<double>StartOnboardRepeatAsync(AOChannel[]outputs,int rateHz,int samples,Action<Device>write,CancellationToken ct)
  {
   await StopAnalogOutputAsync(ct);
   var device=Connected;using var cancellation=ct.Register(()=>CancelAO(device));
   // Configure, write and start run under one gate hold; any failure stops output before
   // rethrowing.
-  return await Call(()=>{try{double actual=DesktopSdkOperations.ConfigureAOOnboard(device,outputs,U(rateHz),U(samples));write(device);ct.ThrowIfCancellationRequested();DesktopSdkOperations.StartAO(device);writerError=null;return actual;}catch{DesktopSdkOperations.StopAO(device);throw;}},ct);
+  return await Call(()=>{try{double actual=DesktopSdkOperations.ConfigureAOOnboard(device,outputs,Unsigned(rateHz),Unsigned(samples));write(device);ct.ThrowIfCancellationRequested();DesktopSdkOperations.StartAO(device);writerError=null;return actual;}catch{DesktopSdkOperations.StopAO(device);throw;}},ct);
  }
  public async Task<AnalogOutputRunStatus>StopAnalogOutputAsync(CancellationToken ct=default)
  {
