@@ -517,7 +517,7 @@ public partial class MainWindow : Window
             frequency is < 3.0517578125 or > 50_000)
             return false;
         int minimum = Math.Max(4, (int)Math.Ceiling(6_250 / frequency));
-        int maximum = Math.Min(2_048, (int)Math.Floor(200_000 / frequency));
+        int maximum = Math.Min((int)AOLimits.OnboardMaxSamples, (int)Math.Floor(200_000 / frequency));
         if (maximum < minimum) return false;
         // Example f = 1,234.567 Hz: minimum 6, maximum 162, samples 162, rate round(199,999.854) =
         // 200,000, actual 1,234.5679 Hz. At f = 100 Hz: 1,000 samples, 100,000 S/s, exact.
@@ -883,7 +883,7 @@ public partial class MainWindow : Window
     private CancellationTokenSource? analogTabCts;
     private CancellationTokenSource? analogOutputCts;
     private double analogSimulationPhase;
-    private double CloneValue(double v,int i){return aoIncluded[i]&&!aoToggleBusy[i]?v:double.NaN;}
+    private double OutputTraceValue(double volts,int output){return aoIncluded[output]&&!aoToggleBusy[output]?volts:double.NaN;}
     /// <summary>
     /// Builds the dashboard lists and both copies of the digital banks, then sets the AI views and
     /// AO form to match their pickers. Dashboard acquisition is not started here.
@@ -911,7 +911,7 @@ public partial class MainWindow : Window
     /// tagged with their line number; bank is start / 7, so 0 or 7 gives 0 or 1. The dashboard
     /// variant is narrower, uses a framed segmented selector and records its dots in dashboardDio.
     /// </summary>
-    private void AddBank(Panel parent,string title,int start,bool dashboard){int bank=start/7;var g=new GroupBox{Header=title,Width=dashboard?205:560,Margin=new Thickness(4)};var p=new StackPanel();
+    private void AddBank(Panel parent,string title,int start,bool dashboard){int bank=start/7;var group=new GroupBox{Header=title,Width=dashboard?205:560,Margin=new Thickness(4)};var content=new StackPanel();
     var selector=new StackPanel{Orientation=Orientation.Horizontal};
     var input=new Button{Content="Input",Width=dashboard?82:100,Tag=(bank,false)};var output=new Button{Content="Output",Width=dashboard?82:100,Tag=(bank,true)};
     input.Style=output.Style=(Style)FindResource(dashboard?"ModeSegmentStyle":"AcquisitionButtonStyle");if(dashboard){input.Padding=output.Padding=new Thickness(8);}
@@ -920,8 +920,8 @@ public partial class MainWindow : Window
     input.SetResourceReference(Button.BackgroundProperty,"SelectionBrush"); selector.Children.Add(input);
     if(dashboard){var divider=new Border{Width=1};divider.SetResourceReference(Border.BackgroundProperty,"BorderBrush");selector.Children.Add(divider);}
     selector.Children.Add(output);
-    if(dashboard){var selectorFrame=new Border{BorderThickness=new Thickness(1),Margin=new Thickness(4),HorizontalAlignment=HorizontalAlignment.Left,Child=selector};selectorFrame.SetResourceReference(Border.BorderBrushProperty,"BorderBrush");p.Children.Add(selectorFrame);}
-    else{p.Children.Add(selector);}
+    if(dashboard){var selectorFrame=new Border{BorderThickness=new Thickness(1),Margin=new Thickness(4),HorizontalAlignment=HorizontalAlignment.Left,Child=selector};selectorFrame.SetResourceReference(Border.BorderBrushProperty,"BorderBrush");content.Children.Add(selectorFrame);}
+    else{content.Children.Add(selector);}
     for(int line=start;line<start+7;++line){var row=new Grid{Margin=new Thickness(6,3,6,3)};row.ColumnDefinitions.Add(new ColumnDefinition());row.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(34)});
 row.Children.Add(new TextBlock{Text=$"DIO{line}"});
 var dot=new Border{Tag=line,CornerRadius=new CornerRadius(12),Background=(Brush)FindResource("ControlBrush"),Width=24,Height=24,Child=new TextBlock{Text="0",HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center}};
@@ -929,8 +929,8 @@ dot.SetResourceReference(Border.BackgroundProperty,"ControlBrush");
 ((TextBlock)dot.Child).SetResourceReference(TextBlock.ForegroundProperty,"TextBrush");
 // Clicks are ignored by DigitalDot_Click unless the bank is an output.
 dot.MouseLeftButtonUp+=DigitalDot_Click; digitalIndicators.Add(dot);
-dot.ToolTip="Input state (read only)"; Grid.SetColumn(dot,1); row.Children.Add(dot); p.Children.Add(row); if(dashboard)dashboardDio[line]=dot;}
-g.Content=p;parent.Children.Add(g);}
+dot.ToolTip="Input state (read only)"; Grid.SetColumn(dot,1); row.Children.Add(dot); content.Children.Add(row); if(dashboard)dashboardDio[line]=dot;}
+group.Content=content;parent.Children.Add(group);}
     /// <summary>
     /// Errors become text instead of exceptions, so Connect and Check carry on without calibration
     /// details.
@@ -978,7 +978,7 @@ g.Content=p;parent.Children.Add(g);}
                 token.ThrowIfCancellationRequested();
                 for (int i = 0; i < selected.Length; ++i) selected[i].Reading = snapshot.Analog[i];
                 DeviceWaveform.Advance(channels.Select(c => selected.Contains(c) ? c.Reading : double.NaN).ToArray());
-                OutputWaveform.Advance([CloneValue(snapshot.Ao[0], 0), CloneValue(snapshot.Ao[1], 1)]);
+                OutputWaveform.Advance([OutputTraceValue(snapshot.Ao[0], 0), OutputTraceValue(snapshot.Ao[1], 1)]);
                 for (int line = 0; line < 14; ++line) UpdateDigital(line, (snapshot.Digital & (1 << line)) != 0);
                 if (recording && deviceRecording is not null)
                     deviceRecording.Write(DateTimeOffset.Now, selected.Select((c, i) => new RecordedAnalogPoint(c.InputIndex, c.IsDifferential, snapshot.Analog[i])),
@@ -1086,7 +1086,7 @@ g.Content=p;parent.Children.Add(g);}
                 InputWaveform.AdvanceSeries(values);
                 AiSaveButton.IsEnabled = values.Length != 0;
                 QueueFftUpdate();
-                AiReadStatus.Text = $"{values.Length:N0} samples  •  {actualRate:N1} samples/s  •  average {GetAverageWithLoop(values):0.000} V  •  latest {values[^1]:+0.000;-0.000;0.000} V";
+                AiReadStatus.Text = $"{values.Length:N0} samples  •  {actualRate:N1} samples/s  •  average {GetAverage(values):0.000} V  •  latest {values[^1]:+0.000;-0.000;0.000} V";
             } while (acquisitionMode == "continuous" && !cts.IsCancellationRequested);
         }
         catch (OperationCanceledException) { }
@@ -1525,7 +1525,7 @@ g.Content=p;parent.Children.Add(g);}
                 return false;
             }
             var submittedText = box.Text;
-            if (!simulation) await device.SetAnalogOutputAsync(box == Ao0Text ? 0 : 1, volts);
+            if (!simulation) await device.SetAnalogOutputAsync(ch, volts);
             aoCommanded[ch] = volts;
             // If the user typed during the device write, their new text is kept and the reformat
             // is skipped.
@@ -2012,10 +2012,8 @@ g.Content=p;parent.Children.Add(g);}
         DeviceWaveform.Maximum = channels.Any(c => c.IsDifferential) ? 20 : 10;
         DeviceWaveform.SetChannelRanges(channels.Select(c => c.IsDifferential ? (-20.0, 20.0) : (AnalogMinimum, AnalogMaximum)).ToArray());
         DeviceWaveform.SetTraceBrushes([.. channels.Select(c => c.TraceBrush)]);
-        var ao0 = ChannelPalette.Get(0);
-        var ao1 = ChannelPalette.Get(8);
         RefreshChannelIndicators();
-        OutputWaveform.SetTraceBrushes([ao0, ao1]);
+        OutputWaveform.SetTraceBrushes([ChannelPalette.Get(0), ChannelPalette.Get(8)]);
     }
     /// <summary>
     /// Loads saved recording options and falls back to defaults when the file is missing,
@@ -2077,7 +2075,7 @@ g.Content=p;parent.Children.Add(g);}
     /// <summary>
     /// Returns 0 for a null or empty array instead of dividing by zero.
     /// </summary>
-    public static double GetAverageWithLoop(double[] array)
+    public static double GetAverage(double[] array)
     {
         if (array == null || array.Length == 0) return 0;
         double total = 0;

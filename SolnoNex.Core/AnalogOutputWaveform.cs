@@ -15,7 +15,8 @@ public static class AnalogOutputWaveform
         // peaks at phase 0.5, and flat always returns low.
         double normalized = waveform switch
         {
-            "flat" => 0,            "sine" => (1 + Math.Sin(2 * Math.PI * phase)) / 2,
+            "flat" => 0,
+            "sine" => (1 + Math.Sin(2 * Math.PI * phase)) / 2,
             "triangle" => 1 - 2 * Math.Abs(phase - .5),
             "square" => phase < dutyCycle ? 1 : 0,
             "half_sine" => Math.Max(0, Math.Sin(2 * Math.PI * phase)),
