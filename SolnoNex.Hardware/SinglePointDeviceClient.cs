@@ -39,6 +39,10 @@ public sealed class SinglePointDeviceClient(Func<string,Device> open,Func<string
  private readonly SemaphoreSlim gate=new(1,1);
  private Device Connected=>sdk??throw new InvalidOperationException("Device is not connected.");
  /// <summary>
+ /// Forgets the open device and what ConnectAsync recorded; callers dispose the device themselves.
+ /// </summary>
+ private void ClearConnection(){sdk=null;activeScan=null;SerialNumber=null;DacCalibrationStatus="Not connected";}
+ /// <summary>
  /// Cancellation is checked while waiting for the gate and just before the action starts; once the
  /// action runs it always completes and the gate is released, because Task.Run gets
  /// CancellationToken.None.
@@ -152,7 +156,7 @@ public sealed class SinglePointDeviceClient(Func<string,Device> open,Func<string
  /// Output and input are stopped before command 113, and the handle is then disposed, because the
  /// device leaves normal operation.
  /// </summary>
- public async Task EnterBootloaderAsync(CancellationToken ct=default){await StopAnalogOutputAsync(ct);await ResetAnalogInputAsync(ct);await Call(()=>{Connected.Command(113);sdk!.Dispose();sdk=null;activeScan=null;SerialNumber=null;DacCalibrationStatus="Not connected";return 0;},ct);}
+ public async Task EnterBootloaderAsync(CancellationToken ct=default){await StopAnalogOutputAsync(ct);await ResetAnalogInputAsync(ct);await Call(()=>{Connected.Command(113);sdk!.Dispose();ClearConnection();return 0;},ct);}
  public async Task SetAnalogOutputAsync(int channel,double volts,CancellationToken ct=default)=>await Call(()=>{DesktopSdkOperations.WriteSingleAO(Connected,[(AOChannel)Unsigned(channel)],[volts]);return 0;},ct);
  /// <summary>
  /// Both digital methods return the bank state read back after the change.
@@ -164,7 +168,7 @@ public sealed class SinglePointDeviceClient(Func<string,Device> open,Func<string
  /// failures are rethrown together.
  /// </summary>
  public async Task DisconnectAsync(){var failures=new List<Exception>();try{await StopAnalogOutputAsync();}catch(Exception e){failures.Add(e);}try{await ResetAnalogInputAsync();}catch(Exception e){failures.Add(e);}
-  try{await Call(()=>{var dev=sdk;sdk=null;activeScan=null;SerialNumber=null;DacCalibrationStatus="Not connected";dev?.Dispose();return 0;});}catch(Exception e){failures.Add(e);}
+  try{await Call(()=>{var dev=sdk;ClearConnection();dev?.Dispose();return 0;});}catch(Exception e){failures.Add(e);}
   if(failures.Count>0)throw new AggregateException(failures);}
  /// <summary>
  /// Blocks the caller on DisconnectAsync, run on the thread pool so it does not resume on the
